@@ -58,9 +58,10 @@ namespace SeldeTix {
       var changed = parts[0] + "." + LocalLicense.Encode(Encoding.UTF8.GetBytes(Json("email", "\"bob@example.com\""))) + "." + parts[2];
       using (var other = new RSACryptoServiceProvider(2048))
       using (var weak = new RSACryptoServiceProvider(1024)) {
-        var keys = new[] { Tuple.Create(changed, PublicKey), Tuple.Create(Key(Json()), other.ToXmlString(false)), Tuple.Create(Key(Json(), weak), weak.ToXmlString(false)) };
-        foreach (var k in keys)
-          Assert.Contains("could not be verified", Assert.ThrowsAny<CryptographicException>(() => LocalLicense.Verify(k.Item1, k.Item2)).Message);
+        Action<string, string> refused = (key, publicKey) => Assert.Contains("could not be verified", Assert.ThrowsAny<CryptographicException>(() => LocalLicense.Verify(key, publicKey)).Message);
+        refused(changed, PublicKey);
+        refused(Key(Json()), other.ToXmlString(false));
+        refused(Key(Json(), weak), weak.ToXmlString(false));
       }
     }
 
